@@ -197,7 +197,7 @@ namespace GarreMex.Payment.Paypal
 			var transactionInfo = new TransactionInfo
 			{
 				ID = purchase.CustomId,
-				TransactionID = purchase.Payments.Captures[0].Id,
+				TransactionID = purchase.Payments?.Captures[0].Id,
 				ProviderCode = this.ProviderCode,
 				State = GetStateFromOrderStatus(order.Status),
 				Amount = Tools.GetAmountFromString(amount.Value, 1m),
