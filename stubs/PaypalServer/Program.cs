@@ -44,6 +44,16 @@ void Notify(string account, string eventType, string resourceType, JsonNode reso
 }
 async Task<JsonObject> Body(HttpRequest request) => (await JsonNode.ParseAsync(request.Body)).AsObject();
 
+// The API paths want a token that this server issued.
+app.Use(async (context, next) =>
+{
+	var path = context.Request.Path.Value;
+	if (path != "/v1/oauth2/token" && path != "/checkoutnow" && Account(context.Request) == null)
+		context.Response.StatusCode = 401;
+	else
+		await next();
+});
+
 app.MapPost("/v1/oauth2/token", (HttpRequest request) =>
 {
 	var authorization = request.Headers.Authorization.ToString();
@@ -59,8 +69,6 @@ app.MapPost("/v1/oauth2/token", (HttpRequest request) =>
 app.MapPost("/v2/checkout/orders", async (HttpRequest request) =>
 {
 	var account = Account(request);
-	if (account == null)
-		return Results.Unauthorized();
 	var order = await Body(request);
 	var id = NewId();
 	var self = $"{request.Scheme}://{request.Host}";
@@ -78,18 +86,14 @@ app.MapPost("/v2/checkout/orders", async (HttpRequest request) =>
 	}
 });
 
-app.MapGet("/v2/checkout/orders/{id}", (HttpRequest request, string id) =>
+app.MapGet("/v2/checkout/orders/{id}", (string id) =>
 {
-	if (Account(request) == null)
-		return Results.Unauthorized();
 	lock (store)
 		return orders.TryGetValue(id, out var order) ? Json(order) : Results.NotFound();
 });
 
-app.MapPost("/v2/checkout/orders/{id}/capture", (HttpRequest request, string id) =>
+app.MapPost("/v2/checkout/orders/{id}/capture", (string id) =>
 {
-	if (Account(request) == null)
-		return Results.Unauthorized();
 	lock (store)
 	{
 		if (!orders.TryGetValue(id, out var order))
@@ -126,8 +130,6 @@ app.MapGet("/checkoutnow", (string token) =>
 app.MapGet("/v1/notifications/webhooks", (HttpRequest request) =>
 {
 	var account = Account(request);
-	if (account == null)
-		return Results.Unauthorized();
 	lock (store)
 		return Json(new JsonObject { ["webhooks"] = new JsonArray(Webhooks(account).Select(w => w.DeepClone()).ToArray()) });
 });
@@ -135,8 +137,6 @@ app.MapGet("/v1/notifications/webhooks", (HttpRequest request) =>
 app.MapPost("/v1/notifications/webhooks", async (HttpRequest request) =>
 {
 	var account = Account(request);
-	if (account == null)
-		return Results.Unauthorized();
 	var webhook = await Body(request);
 	webhook["id"] = NewId();
 	lock (store)
@@ -149,8 +149,6 @@ app.MapPost("/v1/notifications/webhooks", async (HttpRequest request) =>
 app.MapDelete("/v1/notifications/webhooks/{id}", (HttpRequest request, string id) =>
 {
 	var account = Account(request);
-	if (account == null)
-		return Results.Unauthorized();
 	lock (store)
 		return Webhooks(account).RemoveAll(w => (string)w["id"] == id) > 0 ? Results.NoContent() : Results.NotFound();
 });
