@@ -37,19 +37,20 @@ namespace PayPalCheckoutSdk.Core
 	public class PayPalHttpClient : HttpClient
 	{
 		readonly PayPalEnvironment Environment;
-		readonly string RefreshToken;
 
+		/// <summary>
+		/// Takes a client-credentials token either way; the refresh token is not used.
+		/// </summary>
 		public PayPalHttpClient(PayPalEnvironment environment, string refreshToken = null)
 		{
 			Environment = environment;
-			RefreshToken = refreshToken;
 		}
 
 		protected override string BaseUrl => Environment.BaseUrl;
 
 		protected override async Task<AuthenticationHeaderValue> Authorize()
 		{
-			return new AuthenticationHeaderValue("Bearer", await Rest.Token(BaseUrl, Environment.ClientId, Environment.Secret, RefreshToken));
+			return new AuthenticationHeaderValue("Bearer", await Rest.Token(BaseUrl, Environment.ClientId, Environment.Secret));
 		}
 	}
 }

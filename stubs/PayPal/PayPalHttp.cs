@@ -101,11 +101,9 @@ namespace PayPalHttp
 		/// <summary>
 		/// A client-credentials access token for the account.
 		/// </summary>
-		internal static async Task<string> Token(string host, string clientId, string secret, string refreshToken = null)
+		internal static async Task<string> Token(string host, string clientId, string secret)
 		{
 			var form = new Dictionary<string, string> { { "grant_type", "client_credentials" } };
-			if (refreshToken != null)
-				form["refresh_token"] = refreshToken;
 			var basic = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes(clientId + ":" + secret)));
 			var answer = await Send(HttpMethod.Post, host + "/v1/oauth2/token", basic, new FormUrlEncodedContent(form));
 			return JObject.Parse(answer)["access_token"].ToString();

@@ -75,9 +75,9 @@ app.MapPost("/v2/checkout/orders", async (HttpRequest request) =>
 	order["id"] = id;
 	order["status"] = "CREATED";
 	order["links"] = new JsonArray(
-		new JsonObject { ["href"] = $"{self}/v2/checkout/orders/{id}", ["rel"] = "self", ["method"] = "GET" },
-		new JsonObject { ["href"] = $"{self}/checkoutnow?token={id}", ["rel"] = "approve", ["method"] = "GET" },
-		new JsonObject { ["href"] = $"{self}/v2/checkout/orders/{id}/capture", ["rel"] = "capture", ["method"] = "POST" });
+		new JsonObject { ["href"] = $"{self}/v2/checkout/orders/{id}", ["rel"] = "self" },
+		new JsonObject { ["href"] = $"{self}/checkoutnow?token={id}", ["rel"] = "approve" },
+		new JsonObject { ["href"] = $"{self}/v2/checkout/orders/{id}/capture", ["rel"] = "capture" });
 	lock (store)
 	{
 		orders[id] = order;
