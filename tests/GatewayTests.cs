@@ -208,6 +208,8 @@ namespace Paypal.Tests
 			// each of the five checks ends in one of these traces
 			await Launch.Eventually(() => Task.FromResult(Regex.Matches(launched.Log, $"(done|no) capture {orderId}|capturing order {orderId}").Count >= 5), "the checks' traces");
 			Assert.Single(Regex.Matches(launched.Log, "start capture " + orderId));
+			// and reported once: the later checks find it captured already
+			Assert.Single(Regex.Matches(launched.Log, "engine: transaction"));
 			Assert.DoesNotContain("error checking", launched.Log);
 		}
 

@@ -107,9 +107,12 @@ namespace Payment.Paypal
 			else
 			{
 				Trace.WriteLine($"paypal: no capture {orderId} payment {transaction.ID} status {transaction.State} amount {transaction.Amount} {transaction.Currency}");
+				// already captured, and reported, by an earlier check
+				if(transaction.State== TransactionState.Captured)
+					return;
 			}
-			// Pending states fire no event; captured, authorized (when capture did not finish) and
-			// canceled do.
+			// Pending states fire no event; captured (by this check), authorized (when capture did
+			// not finish) and canceled do.
 			if(transaction.State!= TransactionState.Pending)
 			{
 				OnTransaction(transaction);

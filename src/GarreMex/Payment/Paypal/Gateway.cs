@@ -77,9 +77,14 @@ namespace GarreMex.Payment.Paypal
 			else
 			{
 				Trace.WriteLine($"paypal: no capture {orderId} payment {transactionInfo.ID} status {transactionInfo.State} amount {transactionInfo.Amount} {transactionInfo.Currency}");
+				// already captured, and reported, by an earlier check
+				if (transactionInfo.State == TransactionState.Paid)
+				{
+					return;
+				}
 			}
-			// Waiting states are not reported, so the handler only hears of authorized, paid or
-			// cancelled payments.
+			// Waiting states are not reported, so the handler only hears of authorized, paid (once,
+			// by the check that captured it) or cancelled payments.
 			if (transactionInfo.State != TransactionState.Waiting)
 			{
 				OnTransaction(transactionInfo);
