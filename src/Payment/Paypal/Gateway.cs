@@ -138,10 +138,10 @@ namespace Payment.Paypal
 				Trace.WriteLine("paypal: webhook content " + data );
 				// Webhook notices arrive as a POST body; a return redirect has no body and is
 				// handled below.
-				var webhookResult = JsonFormatter.ConvertFromJson<PayPal.Api.WebhookEvent>(data);
-				Trace.WriteLine($"paypal: webhook event {webhookResult.event_type} id {webhookResult.id} {webhookResult.resource_type}");
-				var resource = webhookResult.resource as JObject;
-				var orderId = webhookResult.resource_type switch
+				var webhookEvent = JsonFormatter.ConvertFromJson<PayPal.Api.WebhookEvent>(data);
+				Trace.WriteLine($"paypal: webhook event {webhookEvent.event_type} id {webhookEvent.id} {webhookEvent.resource_type}");
+				var resource = webhookEvent.resource as JObject;
+				var orderId = webhookEvent.resource_type switch
 				{
 					"checkout-order" => resource["id"]?.ToString(),
 					"capture" => resource["supplementary_data"]?["related_ids"]?["order_id"]?.ToString(),
@@ -236,10 +236,10 @@ namespace Payment.Paypal
 				}
 				// Reached only when no hook matches the URL; every other hook on the account is
 				// then deleted, so one URL per account stays registered.
-				foreach (var hold in hooks.webhooks)
+				foreach (var hook in hooks.webhooks)
 				{
-					Trace.WriteLine($"paypal: cleanup stale webhook {hold.id} for {hold.url} on events {string.Join("|", hold.event_types.Select(h => h.name))}");
-					hold.Delete(apiContext);
+					Trace.WriteLine($"paypal: cleanup stale webhook {hook.id} for {hook.url} on events {string.Join("|", hook.event_types.Select(h => h.name))}");
+					hook.Delete(apiContext);
 				}
 				// The wildcard subscribes to all event types.
 				webhook = new Webhook { url = url, event_types = new List<WebhookEventType>{ new WebhookEventType { name = "*" } } };

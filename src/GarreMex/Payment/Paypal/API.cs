@@ -63,13 +63,13 @@ namespace GarreMex.Payment.Paypal
 		/// </summary>
 		public void CreateOrder(string idPayment, string invoiceNumber, string description, decimal value, string currency, string returnUrl, out string idOrder, out string redirectUrl, PaymentMethod pm)
 		{
-			var response = CreateOrderAsync(idPayment: idPayment, invoiceNumber: invoiceNumber, description: description,
+			var order = CreateOrderAsync(idPayment: idPayment, invoiceNumber: invoiceNumber, description: description,
 					value: value, currency: currency, returnUrl: returnUrl, pm: pm)
 				.Result
 				.Result<Order>();
-			idOrder = response.Id;
+			idOrder = order.Id;
 			// Null when the order carries no link with rel "approve".
-			redirectUrl = GetApprovalLink(response);
+			redirectUrl = GetApprovalLink(order);
 		}
 
 		private static string GetApprovalLink(Order order)

@@ -236,11 +236,11 @@ namespace GarreMex.Payment.Paypal
 					Config = sdkConfig
 				};
 				var webhooks = Webhook.GetAll(apiContext);
-				var found = webhooks.webhooks.FirstOrDefault(h => h.url == url);
-				if (found != null)
+				var webhook = webhooks.webhooks.FirstOrDefault(h => h.url == url);
+				if (webhook != null)
 				{
 					RegisteredWebhookUrl = url;
-					Trace.WriteLine($"paypal: existing webhook {found.id} for {url} in mode {mode}");
+					Trace.WriteLine($"paypal: existing webhook {webhook.id} for {url} in mode {mode}");
 					return;
 				}
 
@@ -252,15 +252,15 @@ namespace GarreMex.Payment.Paypal
 					hook.Delete(apiContext);
 				}
 
-				found = new Webhook
+				webhook = new Webhook
 				{
 					url = url,
 					event_types = new List<WebhookEventType>
 						{ new WebhookEventType { name = "*"} }
 				};
 				Trace.WriteLine($"paypal: trying to create hook for {url} in mode {mode} (has to be https!)");
-				found = found.Create(apiContext);
-				Trace.WriteLine($"paypal: new webhook {found.id} for {url} in mode {mode}");
+				webhook = webhook.Create(apiContext);
+				Trace.WriteLine($"paypal: new webhook {webhook.id} for {url} in mode {mode}");
 				RegisteredWebhookUrl = url;
 			}
 		}

@@ -10,8 +10,8 @@ namespace GarreMex.Payment.Paypal
 			// Trace output goes to the console, which shows the gateway's log lines during a test
 			// run.
 			Trace.Listeners.Add(new ConsoleTraceListener());
-			var aa = new AppArguments(args);
-			var clientID = aa["ClientID"];
+			var arguments = new AppArguments(args);
+			var clientID = arguments["ClientID"];
 			string callbackUrl;
 			// Without a ClientID argument the settings from the config file are kept.
 			if (clientID != null)
@@ -19,14 +19,14 @@ namespace GarreMex.Payment.Paypal
 				Config.Default = new Config
 				{
 					ClientID = clientID,
-					Secret = aa["Secret"],
-					TestMode = aa.Exists("TestMode"),
+					Secret = arguments["Secret"],
+					TestMode = arguments.Exists("TestMode"),
 					Active = true,
 					PaymentMethods = new[] { PaymentMethod.PayPalWallet, PaymentMethod.CreditCard }
 				};
 			}
-			var bindIP = aa["listen"];
-			callbackUrl = aa["callbackUrl"];
+			var bindIP = arguments["listen"];
+			callbackUrl = arguments["callbackUrl"];
 			// Serves the gateway on the given listen address; callbackUrl is what the webhook gets
 			// registered for.
 			PaymentEngine.TestListen(bindIP, new Gateway(), callbackUrl);
