@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using static PayPalCheckoutSdk.Core.PayPalHttpClient;
 using PayPalCheckoutSdk.Orders;
 using PayPalCheckoutSdk.Core;
 using PayPalHttp;

@@ -103,8 +103,7 @@ namespace GarreMex.Payment.Paypal
 					description: paymentInfo.Description, value: paymentInfo.Amount, currency: paymentInfo.Currency ?? Currency,
 					returnUrl: url,
 					idOrder: out var idOrder, redirectUrl: out var redirectUrl,
-					paymentInfo.PaymentMethod)
-				;
+					paymentInfo.PaymentMethod);
 			request.Forward(redirectUrl);
 			// The result is delegated because the outcome arrives later through the callback.
 			return new TransactionDelegated(null);
@@ -199,7 +198,7 @@ namespace GarreMex.Payment.Paypal
 			PurchaseUnit purchase = order.PurchaseUnits[0];
 			AmountWithBreakdown amount = purchase.AmountWithBreakdown;
 
-			var transactionInfo = new TransactionInfo
+			return new TransactionInfo
 			{
 				ID = purchase.CustomId,
 				TransactionID = purchase.Payments?.Captures[0].Id,
@@ -208,7 +207,6 @@ namespace GarreMex.Payment.Paypal
 				Amount = Tools.GetAmountFromString(amount.Value, 1m),
 				Currency = amount.CurrencyCode
 			};
-			return transactionInfo;
 		}
 
 		public static void RegisterWebHook(string url)

@@ -12,7 +12,6 @@ namespace GarreMex.Payment.Paypal
 			Trace.Listeners.Add(new ConsoleTraceListener());
 			var arguments = new AppArguments(args);
 			var clientID = arguments["ClientID"];
-			string callbackUrl;
 			// Without a ClientID argument the settings from the config file are kept.
 			if (clientID != null)
 			{
@@ -26,7 +25,7 @@ namespace GarreMex.Payment.Paypal
 				};
 			}
 			var bindIP = arguments["listen"];
-			callbackUrl = arguments["callbackUrl"];
+			var callbackUrl = arguments["callbackUrl"];
 			// Serves the gateway on the given listen address; callbackUrl is what the webhook gets
 			// registered for.
 			PaymentEngine.TestListen(bindIP, new Gateway(), callbackUrl);
